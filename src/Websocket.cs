@@ -224,6 +224,9 @@ namespace Resto.Front.Api.SplitPayPlugin
                 if (hash.ContainsKey(request.id))
                 {
                     response = hash[request.id];
+                    if (response.method != "getTimeout")
+                        Send(Newtonsoft.Json.JsonConvert.SerializeObject(response,
+                            new Newtonsoft.Json.JsonSerializerSettings { NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore }));
                 }
                 else
                     try
@@ -436,7 +439,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                                                         null,
                                                         null,
                                                         discount_type,
-                                                        PluginContext.Operations.GetOrderById(Order.Id),
+                                                        PluginContext.Operations.GetOrderById(o.Id),
                                                         Websocket.GetCredentials());
                                                     discountValue -= paymentSum;
                                                 }
@@ -500,7 +503,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                                         }
                                         Order = PluginContext.Operations.GetOrderById(Order.Id);
                                         // Проверяем закрывать ли заказ
-                                        if (Order.ProcessedPaymentsSum + discountValue == Order.ResultSum)
+                                        if (Order.ProcessedPaymentsSum == Order.ResultSum)
                                         {
                                             _logger.InfoOrder("PayOrder", Order);
                                             if (Settings.Default.close_order)
