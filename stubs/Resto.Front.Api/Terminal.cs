@@ -209,8 +209,11 @@ namespace Resto.Front.Api.InMemory
             public void ChangePaymentItemSum(decimal sum, decimal minSum, decimal maxSum, IPaymentItem paymentItem, IOrder order) =>
                 Changes.Add(t => t.Editable(order).Payment(paymentItem).Sum = sum);
 
-            public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order) =>
-                Changes.Add(t => t.Editable(order).Payments.Remove(t.Editable(order).Payment(paymentItem)));
+            public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order) => Changes.Add(t =>
+            {
+                var target = t.Editable(order);
+                target.Payments.Remove(target.Payment(paymentItem));
+            });
         }
     }
 

@@ -97,6 +97,16 @@ namespace SplitPay.Server
         public Task CloseAsync() =>
             socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
 
-        public void Dispose() => listener.Close();
+        public void Dispose()
+        {
+            try
+            {
+                listener.Close();
+            }
+            catch (ObjectDisposedException)
+            {
+                // a connection that the plugin was closing at the same time
+            }
+        }
     }
 }
