@@ -24,10 +24,10 @@ namespace SplitPay.Server
             this.output = output;
             listener.Prefixes.Add(prefix);
             listener.Start();
-            AcceptAsync();
+            _ = AcceptAsync();
         }
 
-        private async void AcceptAsync()
+        private async Task AcceptAsync()
         {
             while (listener.IsListening)
             {
@@ -43,7 +43,7 @@ namespace SplitPay.Server
                     var webSocket = (await context.AcceptWebSocketAsync(null)).WebSocket;
                     output($"connect {context.Request.RawUrl} Authorization: {context.Request.Headers["Authorization"]}");
                     socket = webSocket;
-                    ReceiveAsync(webSocket);
+                    _ = ReceiveAsync(webSocket);
                 }
                 catch (Exception) when (!listener.IsListening)
                 {
@@ -55,7 +55,7 @@ namespace SplitPay.Server
             }
         }
 
-        private async void ReceiveAsync(WebSocket webSocket)
+        private async Task ReceiveAsync(WebSocket webSocket)
         {
             var buffer = new byte[65536];
             var message = new MemoryStream();
