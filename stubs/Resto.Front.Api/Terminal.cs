@@ -60,8 +60,10 @@ namespace Resto.Front.Api.InMemory
                 return Lines.Contains(line);
         }
 
+        private IEnumerable<Order> AllOrders => Orders.Concat(DeliveryOrders);
+
         public Order Find(Guid orderId) =>
-            Orders.Concat(DeliveryOrders).FirstOrDefault(o => o.Id == orderId) ?? throw new KeyNotFoundException("Order not found: " + orderId);
+            AllOrders.FirstOrDefault(o => o.Id == orderId) ?? throw new KeyNotFoundException("Order not found: " + orderId);
 
         /// <summary>The order to change: refused while a cashier has it open, or once it is closed.</summary>
         private Order Editable(IOrder order)
@@ -108,7 +110,7 @@ namespace Resto.Front.Api.InMemory
 
         /// <summary>The stand-in keeps no deleted orders.</summary>
         public IReadOnlyList<IOrder> GetOrders(bool includeDeleted, bool includeClosed) =>
-            Orders.Concat(DeliveryOrders).Where(o => includeClosed || o.Status != OrderStatus.Closed).Select(o => o.Snapshot()).ToList();
+            AllOrders.Where(o => includeClosed || o.Status != OrderStatus.Closed).Select(o => o.Snapshot()).ToList();
 
         public IOrder GetOrderById(Guid orderId) => Find(orderId).Snapshot();
         public IClient GetClientById(Guid clientId) => Clients.First(c => c.Id == clientId);
@@ -130,7 +132,7 @@ namespace Resto.Front.Api.InMemory
             {
                 var part = original.Snapshot();
                 part.Id = Guid.NewGuid();
-                part.Number = Orders.Concat(DeliveryOrders).Max(o => o.Number) + 1;
+                part.Number = AllOrders.Max(o => o.Number) + 1;
                 part.Payments = new List<PaymentItem>();
                 part.Products = original.Products.Where(i => i.Product.PointOfSale == point).ToList();
                 part.Compounds = original.Compounds.Where(i => i.PointOfSale == point).ToList();
