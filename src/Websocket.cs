@@ -1054,11 +1054,14 @@ namespace Resto.Front.Api.SplitPayPlugin
             try
             {
                 ws_native?.CloseAsync(WebSocketCloseStatus.Empty, "", source.Token).LogExceptions();
-                source.Cancel();
             }
             catch (Exception ex)
             {
                 _logger.Error("Error on dispose websocket", ex);
+            }
+            finally
+            {
+                source.Cancel();
             }
         }
     }

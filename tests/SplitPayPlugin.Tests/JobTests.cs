@@ -206,6 +206,15 @@ namespace SplitPayPlugin.Tests
             Assert.Equal(1, host.Count("connect /"));
             Assert.Equal(0, host.Count("Новый заказ"));
             host.Server.Dispose();
+
+            // Disposed after a failed first connect: the closed socket throws on close, and the
+            // loop must still end without connecting to a server that comes up later.
+            using var down = new TestHost(startServer: false);
+            TestHost.Until(() => down.Terminal.HasLine("Error message: SplitPay: Соединение не установлено. Обратитесь к администратору"));
+            down.Plugin.Dispose();
+            down.StartServer();
+            TestHost.Until(() => down.Terminal.HasLine("INFO [Websocket:ReceiveNativeTaskAsync] Task canceled"));
+            Assert.Equal(0, down.Count("connect /"));
         }
 
         [Fact]
