@@ -224,9 +224,6 @@ namespace Resto.Front.Api.SplitPayPlugin
                 if (hash.ContainsKey(request.id))
                 {
                     response = hash[request.id];
-                    if (response.method != "getTimeout")
-                        Send(Newtonsoft.Json.JsonConvert.SerializeObject(response,
-                            new Newtonsoft.Json.JsonSerializerSettings { NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore }));
                 }
                 else
                     try
@@ -607,12 +604,6 @@ namespace Resto.Front.Api.SplitPayPlugin
                         finally
                         {
                             _logger.Info("Finally HandleMessage");
-                            var stringResponse = Newtonsoft.Json.JsonConvert.SerializeObject(response,
-                                new Newtonsoft.Json.JsonSerializerSettings
-                                {
-                                    NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
-                                });
-                            _logger.Info("Response: " + stringResponse);
                             if (hash_result)
                             {
                                 hash.Add(request.id, response);
@@ -622,9 +613,15 @@ namespace Resto.Front.Api.SplitPayPlugin
                                     hash.Remove(hash.Keys.FirstOrDefault());
                                 }
                             }
-                            if(request.method != "getTimeout")
-                                Send(stringResponse);
                         }
+                var stringResponse = Newtonsoft.Json.JsonConvert.SerializeObject(response,
+                    new Newtonsoft.Json.JsonSerializerSettings
+                    {
+                        NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
+                    });
+                _logger.Info("Response: " + stringResponse);
+                if(request.method != "getTimeout")
+                    Send(stringResponse);
             }
             catch(Exception ex)
             {
