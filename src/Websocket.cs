@@ -398,21 +398,21 @@ namespace Resto.Front.Api.SplitPayPlugin
                                         additional_data = new ChequeAdditionalInfo(true, null, request.data.client_email, null);
                                     }
 
-                                    // 02.09.2020 - Если оплата больше чем итого
-                                    // Выдаем такую ошибку
-                                    if (Order.ProcessedPaymentsSum + request.data.sum > Order.ResultSum)
-                                    {
-                                        response.success = false;
-                                        response.description = "Ошибка: Превышение суммы оплаты в заказе " + request.data.order_uuid;
-                                        break;
-                                    }
-
                                     decimal discountValue = 0;
                                     if (request.data.discounts != null || request.data.discount != null)
                                     {
                                         var discount = request.data.discount;
                                         discountValue = (discount != null ? discount.value : request.data.discounts?.Sum(x => x.value) ?? 0);
                                         _logger.InfoOrder(String.Format("Add discount: {0}", discountValue), Order);
+                                    }
+
+                                    // 02.09.2020 - Если оплата больше чем итого
+                                    // Выдаем такую ошибку
+                                    if (Order.ProcessedPaymentsSum + request.data.sum + discountValue > Order.ResultSum)
+                                    {
+                                        response.success = false;
+                                        response.description = "Ошибка: Превышение суммы оплаты в заказе " + request.data.order_uuid;
+                                        break;
                                     }
 
                                     if (request.data?.sum > 0)
@@ -459,6 +459,8 @@ namespace Resto.Front.Api.SplitPayPlugin
                                             {
                                                 var order = PluginContext.Operations.GetOrderById(o.Id);
                                                 order = PluginContext.Operations.GetOrderById(o.Id);
+                                                if (order.ProcessedPaymentsSum != order.ResultSum)
+                                                    continue;
                                                 if (Settings.Default.close_order)
                                                     try
                                                     {
@@ -589,7 +591,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                         catch (Exception ex)
                         {
                             hash_result = false;
-                            if (request.method == "pay_order")
+                            if (request.method == "processPayment")
                             {
                                 PluginContext.Operations.AddErrorMessage("SplitPay: " + ex.Message, "SplitPay", null);
                             }
@@ -640,7 +642,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                 {
                     result.items.AddRange(item.items);
                     result.classificators.AddRange(item.classificators);
-                    this.orders.Add(item.id, null);
+                    this.orders[item.id] = null;
                 }
                 this.orders[orders_result.FirstOrDefault().id] = result;
 
@@ -1044,7 +1046,7 @@ namespace Resto.Front.Api.SplitPayPlugin
             }
         }
 
-        public static Dictionary<string, Response> hash = new Dictionary<string, Response>();
+        public static OrderedDictionary<string, Response> hash = new OrderedDictionary<string, Response>();
 
         public void Dispose()
         {

@@ -151,6 +151,15 @@ namespace SplitPayPlugin.Tests
             Assert.True((bool)echo["success"]);
             Assert.Equal("whatever", (string)echo["method"]);
             Assert.Equal("test", (string)echo["info"]["from"]);
+
+            // Over 100 replies kept: the oldest goes, so the newest id again still pays nothing.
+            var filler = new Websocket(null, null, null, null);
+            for (var i = 0; i <= 100; i++)
+                filler.HandleMessageAsync($"{{\"id\":\"fill-{i}-{id}\",\"method\":\"whatever\"}}").Wait();
+            var newest = Guid.NewGuid().ToString();
+            host.Ask("processPayment", new { order_uuid = TestHost.Order1, sum = 100 }, newest);
+            host.Ask("processPayment", new { order_uuid = TestHost.Order1, sum = 100 }, newest);
+            Assert.Equal(200m, host.Terminal.Find(TestHost.Order1).ProcessedPaymentsSum);
         }
 
         [Fact]

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Security.Authentication;
 using System.Threading.Tasks;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.InMemory;
 using Resto.Front.Api.SplitPayPlugin;
 using Resto.Front.Api.SplitPayPlugin.ExtensionMethods;
 using Resto.Front.Api.SplitPayPlugin.Helpers;
@@ -93,6 +95,8 @@ namespace SplitPayPlugin.Tests
             Assert.StartsWith("Ошибка: Некорректный формат электронной почты", (string)email["description"]);
             var over = host.Ask("processPayment", new { order_uuid = TestHost.Order1, sum = 1101 });
             Assert.StartsWith("Ошибка: Превышение суммы оплаты", (string)over["description"]);
+            var overWithDiscount = host.Ask("processPayment", new { order_uuid = TestHost.Order1, sum = 1100, discount = new { value = 100 } });
+            Assert.StartsWith("Ошибка: Превышение суммы оплаты", (string)overWithDiscount["description"]);
             var blocked = host.Ask("processPayment", new { order_uuid = "0de70000-0000-0000-0000-000000000005", sum = 10 });
             Assert.Equal("OrderBlocked", (string)blocked["error_code"]);
             Assert.True(host.Terminal.HasLine("Error message: SplitPay - заказ заблокирован. Необходимо выйти из заказа."));
@@ -101,6 +105,21 @@ namespace SplitPayPlugin.Tests
             var refused = host.Ask("processPayment", new { order_uuid = TestHost.Order1, sum = 10 });
             Assert.Equal(3000, (int)refused["data"]["error_code"]);
             Assert.Empty(host.Terminal.Find(TestHost.Order1).Payments);
+        }
+
+        [Fact]
+        public void ProcessPayment_OfPartOfAnOrderOnTwoPointsOfSale_ClosesNoUnpaidPart_AndSplitsItAgainLater()
+        {
+            using var host = new TestHost();
+            Assert.True((bool)host.Ask("processPayment", new { order_uuid = TestHost.Order2, sum = 200 })["success"]);
+            Assert.All(new[] { host.Terminal.Find(TestHost.Order2), host.Terminal.Orders.Last() }, part => Assert.NotEqual(OrderStatus.Closed, part.Status));
+            Assert.DoesNotContain(host.Terminal.Lines, l => l.EndsWith("полностью оплачен"));
+
+            // The waiter adds a drink to the kitchen part; the next payment splits it again.
+            host.Terminal.Find(TestHost.Order2).Products.Add(new ProductItem { Product = host.Terminal.Products.Single(p => p.Name == "Лимонад") });
+            Assert.True((bool)host.Ask("processPayment", new { order_uuid = TestHost.Order2, sum = 300 })["success"]);
+            Assert.Equal(OrderStatus.Closed, host.Terminal.Find(TestHost.Order2).Status);
+            Assert.NotEqual(OrderStatus.Closed, host.Terminal.Orders.Last().Status);
         }
 
         [Fact]
