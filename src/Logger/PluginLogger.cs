@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Kitchen;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.SplitPayPlugin.ExtensionMethods;
@@ -352,9 +351,8 @@ namespace Resto.Front.Api.SplitPayPlugin.Logger
 
         private string BuildOrderMessage(IOrder order = null)
         {
-            // The cast to IEntity reaches Id; the tag joins the order number with the shortened
-            // id, e.g. "O #12-1a2b..9f0e".
-            return order == null ? "" : $"O #{order.Number}-{((IEntity)order).Id.ToTrimString()}";
+            // The tag joins the order number with the shortened id, e.g. "O #12-1a2b..9f0e".
+            return order == null ? "" : $"O #{order.Number}-{order.Id.ToTrimString()}";
         }
 
         /// <summary>
@@ -370,7 +368,7 @@ namespace Resto.Front.Api.SplitPayPlugin.Logger
         {
             // Kitchen orders use the "KO" prefix so they are not confused with ordinary orders
             // that have the same number.
-            return order == null ? "" : $"KO #{order.Number}-{((IEntity)order).Id.ToTrimString()}";
+            return order == null ? "" : $"KO #{order.Number}-{order.Id.ToTrimString()}";
         }
 
         private string BuildKitchenOrderIdMessage(Guid orderId)
