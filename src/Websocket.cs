@@ -786,7 +786,7 @@ namespace Resto.Front.Api.SplitPayPlugin
             {
                 if (rootItem is IOrderProductItem)
                 {
-                    var a = (rootItem as IOrderProductItem);
+                    var a = rootItem as IOrderProductItem;
                     result.Add(new Item
                     {
                         id = a.Id.ToString(),
@@ -805,8 +805,8 @@ namespace Resto.Front.Api.SplitPayPlugin
                         discount = a.Price - a.ResultSum / a.Amount,
                         inn = GetInn(a.Id) ?? GetInn(a.Id, pos),
                         status = rootItem.Deleted ? "Removed" : "Added",
-                    }); ;
-                    foreach (var value in (rootItem as IOrderProductItem).AssignedModifiers)
+                    });
+                    foreach (var value in a.AssignedModifiers)
                     {
                         result.Add(new Item
                         {
