@@ -252,12 +252,11 @@ namespace Resto.Front.Api.SplitPayPlugin
                                     if (String.IsNullOrEmpty(table_id) && String.IsNullOrEmpty(order_number))
                                         throw new System.Exception("Не указан стол или заказ");
 
-                                    Guid temp;
                                     // 02-09-2020 - Если идентификатор стола указан не в виде GUID
                                     // Смотрим в корзину:
                                     // Текст: "Некорректный идентификатор:"
                                     // Код: 2005 
-                                    if (!String.IsNullOrEmpty(table_id) && !Guid.TryParse(table_id, out temp))
+                                    if (!String.IsNullOrEmpty(table_id) && !Guid.TryParse(table_id, out _))
                                         {
                                             response.success = false;
                                             response.description = "Некорректный идентификатор: Неверный идентификатор стола";
@@ -318,12 +317,12 @@ namespace Resto.Front.Api.SplitPayPlugin
                                     _logger.Info(String.Format("ProcessPayment request for order uuid: {0}", request.data.order_uuid));
                                     string order_uuid = request.data.order_uuid;
 
-                                    Guid temp = Guid.Empty;
+                                    Guid orderId = Guid.Empty;
                                     // 02.09.2020 - Нет заказа или гуид имеет неверный формат
                                     // Смотрим в корзину:
                                     // Текст: "Некорректный идентификатор:"
                                     // Код: 3001
-                                    if (String.IsNullOrEmpty(order_uuid) || !Guid.TryParse(order_uuid, out temp))
+                                    if (String.IsNullOrEmpty(order_uuid) || !Guid.TryParse(order_uuid, out orderId))
                                     {
                                         response.data = new
                                         {
@@ -335,7 +334,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                                         break;
                                     }
 
-                                    var Order = PluginContext.Operations.TryGetOrderById(temp);
+                                    var Order = PluginContext.Operations.TryGetOrderById(orderId);
 
                                     // 02.09.2020 - Нет заказа или гуид имеет неверный формат
                                     // Смотрим в корзину:
@@ -421,7 +420,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                                         // Сплитуем для случай когда оплата делается на второй кассе
                                         if (splitResult.CheckSplitRequiredResult == CheckSplitRequiredResult.SplitRequired)
                                         {
-                                            var splitedOrders = PluginContext.Operations.SplitOrderBetweenCashRegisters(PluginContext.Operations.GetOrderById(temp), Websocket.GetCredentials());
+                                            var splitedOrders = PluginContext.Operations.SplitOrderBetweenCashRegisters(PluginContext.Operations.GetOrderById(orderId), Websocket.GetCredentials());
                                             var list = new List<Order>();
                                             foreach (var o in splitedOrders)
                                             {
@@ -452,13 +451,12 @@ namespace Resto.Front.Api.SplitPayPlugin
                                                 _logger.InfoOrder("PayOrder", o);
                                                 request.data.sum -= paymentItem.Sum;
                                                 var order = PluginContext.Operations.GetOrderById(o.Id);
-                                                list.Add(ConvertToOrder(PluginContext.Operations.GetOrderById(o.Id), PluginContext.Operations.NeedToSplitOrderBeforePayment(PluginContext.Operations.GetOrderById(o.Id)).PointOfSale?.Name));
+                                                list.Add(ConvertToOrder(order, PluginContext.Operations.NeedToSplitOrderBeforePayment(order).PointOfSale?.Name));
                                             }
                                             response.data = CombineOrders(Order, list);
                                             foreach (var o in splitedOrders)
                                             {
                                                 var order = PluginContext.Operations.GetOrderById(o.Id);
-                                                order = PluginContext.Operations.GetOrderById(o.Id);
                                                 if (order.ProcessedPaymentsSum != order.ResultSum)
                                                     continue;
                                                 if (Settings.Default.close_order)
@@ -478,7 +476,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                                         if (discountValue > 0)
                                         {
                                             // Добавляем платеж
-                                            var paymentSum = PluginContext.Operations.AddExternalPaymentItem(
+                                            PluginContext.Operations.AddExternalPaymentItem(
                                                 discountValue,
                                                 true,
                                                 null,
@@ -490,14 +488,13 @@ namespace Resto.Front.Api.SplitPayPlugin
                                         if (Order.ProcessedPaymentsSum + discountValue <= Order.ResultSum)
                                         {
                                             // Добавляем платеж
-                                            var paymentItem = PluginContext.Operations.AddExternalPaymentItem(
+                                            PluginContext.Operations.AddExternalPaymentItem(
                                                 request.data.sum,
                                                 true,
                                                 new CardPaymentItemAdditionalData { CardNumber = splitResult.PointOfSale?.Name },
                                                 null,
-                                                PluginContext.Operations.GetPaymentTypes()
-                                                    .FirstOrDefault(a => a.Name == Settings.Default.payment_type),
-                                                PluginContext.Operations.GetOrderById(temp),
+                                                payment_type,
+                                                PluginContext.Operations.GetOrderById(orderId),
                                                 Websocket.GetCredentials());
                                         }
                                         Order = PluginContext.Operations.GetOrderById(Order.Id);
@@ -516,8 +513,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                                                 }
                                             PluginContext.Operations.AddNotificationMessage("Заказ " + Order.Number + " - полностью оплачен", "SplitPay", null);
                                         }
-                                        response.data = ConvertToOrder(PluginContext.Operations.GetOrderById(temp), splitResult.PointOfSale?.Name);
-                                        Order = PluginContext.Operations.GetOrderById(temp);
+                                        response.data = ConvertToOrder(PluginContext.Operations.GetOrderById(orderId), splitResult.PointOfSale?.Name);
 
                                     }
                                     break;
