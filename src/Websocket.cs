@@ -211,7 +211,7 @@ namespace Resto.Front.Api.SplitPayPlugin
 
                 var request = Newtonsoft.Json.JsonConvert.DeserializeObject<Request>(text);
 
-                bool hash_result = true;
+                bool cache_response = true;
 
                 var response = new Response
                 {
@@ -221,9 +221,9 @@ namespace Resto.Front.Api.SplitPayPlugin
                     info = request.info
                 };
 
-                if (hash.ContainsKey(request.id))
+                if (response_cache.ContainsKey(request.id))
                 {
-                    response = hash[request.id];
+                    response = response_cache[request.id];
                 }
                 else
                     try
@@ -556,12 +556,12 @@ namespace Resto.Front.Api.SplitPayPlugin
                         }
                         catch(OperationCanceledException)
                         {
-                            hash_result = false;
+                            cache_response = false;
                             _logger.Info("Task canceled");
                         }
                         catch (PaymentActionFailedException ex)
                         {
-                            hash_result = false;
+                            cache_response = false;
                             _logger.Error("Payment action failed", ex);
                             response.success = false;
                             response.description = ex.Message;
@@ -573,7 +573,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                         }
                         catch (EntityAlreadyInUseException ex)
                         {
-                            hash_result = false;
+                            cache_response = false;
                             _logger.Error("Order is blocked", ex);
                             response.success = false;
                             response.description = "Заказ заблокирован";
@@ -586,7 +586,7 @@ namespace Resto.Front.Api.SplitPayPlugin
                         }
                         catch (Exception ex)
                         {
-                            hash_result = false;
+                            cache_response = false;
                             if (request.method == "processPayment")
                             {
                                 PluginContext.Operations.AddErrorMessage("SplitPay: " + ex.Message, "SplitPay", null);
@@ -602,13 +602,13 @@ namespace Resto.Front.Api.SplitPayPlugin
                         finally
                         {
                             _logger.Info("Finally HandleMessage");
-                            if (hash_result)
+                            if (cache_response)
                             {
-                                hash.Add(request.id, response);
+                                response_cache.Add(request.id, response);
                                 // Не даем словарю ответов разрастись, но последние ответы храним
-                                if (hash.Count > 100)
+                                if (response_cache.Count > 100)
                                 {
-                                    hash.Remove(hash.Keys.FirstOrDefault());
+                                    response_cache.Remove(response_cache.Keys.FirstOrDefault());
                                 }
                             }
                         }
@@ -1042,7 +1042,7 @@ namespace Resto.Front.Api.SplitPayPlugin
             }
         }
 
-        public static OrderedDictionary<string, Response> hash = new OrderedDictionary<string, Response>();
+        public static OrderedDictionary<string, Response> response_cache = new OrderedDictionary<string, Response>();
 
         public void Dispose()
         {
